@@ -17,6 +17,9 @@ namespace PrineVik
         /// </summary>
         private bool tormeraRunningState = false; //unknown, but probably not running
 
+        // Watched for Tormera's exit; the one it replaces is disposed.
+        private System.Diagnostics.Process tormeraProcess = null;
+
         public bool IsTormeraRunning 
         {
             get 
@@ -51,8 +54,8 @@ namespace PrineVik
         public void setTormeraIsReady()
         {
             IsTormeraRunning = true;
-            // Hooks the exit handler again even when the setter already did, so a running process
-            // may end up with two handlers; both only set the flag to false.
+            // Hooks the exit handler again even when the setter already did; the process object
+            // it replaces is disposed, so only one wait stays registered.
             AddExitedEventHandlerToTormeraProcess();
         }
 
@@ -63,7 +66,9 @@ namespace PrineVik
 
         private void AddExitedEventHandlerToTormeraProcess()
         {
-            System.Diagnostics.Process tormeraProcess = ProcessUtils.getProcessWithSameMajorVersion("Tormera");
+            if (tormeraProcess != null)
+                tormeraProcess.Dispose();
+            tormeraProcess = ProcessUtils.getProcessWithSameMajorVersion("Tormera");
             if (tormeraProcess != null)
             {
                 try
