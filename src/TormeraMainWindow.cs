@@ -52,7 +52,15 @@ namespace PrineVik
             // The handle is looked up lazily and only while the application counts as running; a
             // failed search leaves zero, so the next call searches again.
             if (TormeraWndHandle == IntPtr.Zero && TormeraAppState.Instance.IsTormeraRunning)
-                TormeraWndHandle = GetTormeraWindow();
+            {
+                IntPtr tormeraWindow = GetTormeraWindow();
+                // Kept only if Tormera still runs: a stop during the search has cleared the handle.
+                lock (syncObject)
+                {
+                    if (TormeraAppState.Instance.IsTormeraRunning)
+                        mainWndHandle = tormeraWindow;
+                }
+            }
 
             return TormeraWndHandle;
         }    
