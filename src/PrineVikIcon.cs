@@ -96,9 +96,12 @@ namespace PrineVik
             if (appIcon != lastUsedAppIcon)
             {
                 lastUsedAppIcon = appIcon;
+                Icon previousIcon = notifyIcon.Icon;
                 notifyIcon.Icon = new Icon(lastUsedAppIcon, 
                     User32.GetSystemMetrics(SM_CXSMICON), 
                     User32.GetSystemMetrics(SM_CYSMICON));
+                if (previousIcon != null)
+                    previousIcon.Dispose();
             }
         }
 

@@ -195,11 +195,15 @@ namespace PrineVik.Tests
             Program.prineVikIcon.Display();
         }
 
+        Icon TrayIcon()
+        {
+            return ((NotifyIcon)typeof(PrineVikIcon).GetField("notifyIcon", 
+                BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Program.prineVikIcon)).Icon;
+        }
+
         Color TrayIconColor()
         {
-            NotifyIcon notifyIcon = (NotifyIcon)typeof(PrineVikIcon).GetField("notifyIcon", 
-                BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Program.prineVikIcon);
-            return notifyIcon.Icon.ToBitmap().GetPixel(8, 8);
+            return TrayIcon().ToBitmap().GetPixel(8, 8);
         }
 
         [Fact]
@@ -223,6 +227,11 @@ namespace PrineVik.Tests
             SendToMainWindow("WM_TORMERA_ACCOUNT_CHANGED", null, 0);
             Assert.Equal("d", PrineVikMenuDataModel.Instance.MenuItemsFromServer.Single().Uid);
             Assert.Equal(Properties.Resources.Icon1.ToBitmap().GetPixel(8, 8), TrayIconColor());
+
+            // The same count keeps the tray icon.
+            Icon trayIcon = TrayIcon();
+            PrineVikMenuDataModel.Instance.StopAllAvailable = true;
+            Assert.Same(trayIcon, TrayIcon());
         }
 
         [Fact]

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Drawing;
 using System.Resources;
 
@@ -11,10 +12,20 @@ namespace PrineVik.Properties
         public static ResourceManager ResourceManager { get; } = 
             new ResourceManager("PrineVik.Properties.Resources", typeof(Resources).Assembly);
 
-        public static Icon Tormera { get { return (Icon)ResourceManager.GetObject("Tormera"); } }
-        public static Icon Icon1 { get { return (Icon)ResourceManager.GetObject("Icon1"); } }
-        public static Icon Icon2 { get { return (Icon)ResourceManager.GetObject("Icon2"); } }
-        public static Icon Icon3 { get { return (Icon)ResourceManager.GetObject("Icon3"); } }
-        public static Icon IconMore { get { return (Icon)ResourceManager.GetObject("IconMore"); } }
+        // Each icon is read once and kept, so the tray tells the icon it shows by reference.
+        static Dictionary<string, Icon> icons = new Dictionary<string, Icon>();
+
+        static Icon GetIcon(string name)
+        {
+            if (!icons.ContainsKey(name))
+                icons[name] = (Icon)ResourceManager.GetObject(name);
+            return icons[name];
+        }
+
+        public static Icon Tormera { get { return GetIcon("Tormera"); } }
+        public static Icon Icon1 { get { return GetIcon("Icon1"); } }
+        public static Icon Icon2 { get { return GetIcon("Icon2"); } }
+        public static Icon Icon3 { get { return GetIcon("Icon3"); } }
+        public static Icon IconMore { get { return GetIcon("IconMore"); } }
     }
 }
