@@ -112,6 +112,9 @@ namespace PrineVik
 
         public void Dispose()
         {
+            PrineVikMenuDataModel.Instance.DataModelChanged -= 
+                new EventHandler(Instance_DataModelChanged);
+            StopMouseClickTimer();
             notifyIcon.Dispose();
         }
 

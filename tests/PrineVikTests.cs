@@ -228,10 +228,14 @@ namespace PrineVik.Tests
             Assert.Equal("d", PrineVikMenuDataModel.Instance.MenuItemsFromServer.Single().Uid);
             Assert.Equal(Properties.Resources.Icon1.ToBitmap().GetPixel(8, 8), TrayIconColor());
 
-            // The same count keeps the tray icon.
+            // The same count keeps the tray icon; a disposed tray icon follows the model no more.
             Icon trayIcon = TrayIcon();
             PrineVikMenuDataModel.Instance.StopAllAvailable = true;
             Assert.Same(trayIcon, TrayIcon());
+            Program.prineVikIcon.Dispose();
+            WriteContent();
+            SendToMainWindow("WM_TORMERA_ACCOUNT_CHANGED", null, 0);
+            Assert.Null(TrayIcon());
         }
 
         [Fact]
