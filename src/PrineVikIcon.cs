@@ -27,6 +27,8 @@ namespace PrineVik
 
         private NotifyIcon notifyIcon = null;
         System.Timers.Timer mouseClickTimer = null;
+        // The timer is started and stopped on the UI thread and stopped on its own thread too.
+        private object mouseClickTimerLock = new object();
 
         private Icon lastUsedAppIcon = null;
 
@@ -169,22 +171,28 @@ namespace PrineVik
 
         void StartMouseClickTimer()
         {
-            if (mouseClickTimer == null)
+            lock (mouseClickTimerLock)
             {
-                mouseClickTimer = new System.Timers.Timer();
-                mouseClickTimer.Interval = MOUSE_CLICK_INTERVAL;
-                mouseClickTimer.Elapsed += new System.Timers.ElapsedEventHandler(mouseClickTimer_Elapsed);
+                if (mouseClickTimer == null)
+                {
+                    mouseClickTimer = new System.Timers.Timer();
+                    mouseClickTimer.Interval = MOUSE_CLICK_INTERVAL;
+                    mouseClickTimer.Elapsed += new System.Timers.ElapsedEventHandler(mouseClickTimer_Elapsed);
+                }
+                mouseClickTimer.Start();
             }
-            mouseClickTimer.Start();
         }
 
         void StopMouseClickTimer()
         {
-            if (mouseClickTimer != null)
+            lock (mouseClickTimerLock)
             {
-                mouseClickTimer.Stop();
-                mouseClickTimer.Dispose();
-                mouseClickTimer = null;
+                if (mouseClickTimer != null)
+                {
+                    mouseClickTimer.Stop();
+                    mouseClickTimer.Dispose();
+                    mouseClickTimer = null;
+                }
             }
         }
 
@@ -193,7 +201,13 @@ namespace PrineVik
         /// </summary>
         void mouseClickTimer_Elapsed(object source, System.Timers.ElapsedEventArgs e)
         {
-            StopMouseClickTimer();
+            // A double tap that stopped this timer first cancels the menu.
+            lock (mouseClickTimerLock)
+            {
+                if (source != mouseClickTimer)
+                    return;
+                StopMouseClickTimer();
+            }
 
             //see what it does in NotifyIcon.cs. It is private function for some reason...
             UIDispatcher.Dispatcher.BeginInvoke(new Action(() =>
