@@ -84,7 +84,13 @@ namespace PrineVik
 
             // The server's items stand after start/show, made anew from the model.
             foreach (ToolStripItem item in serverItems)
+            {
                 menu.Items.Remove(item);
+                // Only a bold item's font is its own.
+                if (item.Font.Bold)
+                    item.Font.Dispose();
+                item.Dispose();
+            }
             serverItems.Clear();
             foreach (Dialog_API.UpdateBlockContextMenu serverItem in model.MenuItemsFromServer)
             {
