@@ -161,14 +161,14 @@ namespace PrineVik
             IntPtr hWndTormera = TormeraMainWindow.Instance.GetHandle();
             // The tray form's handle goes out as the sender window; before the form exists nothing
             // is sent.
-            IntPtr hWndNotifer = (Program.mainForm != null) ? Program.mainForm.Handle : IntPtr.Zero;
+            IntPtr hWndNotifier = (Program.mainForm != null) ? Program.mainForm.Handle : IntPtr.Zero;
 
             if (hWndTormera == IntPtr.Zero)
             {
                 Logger.Instance().PrineVikLog(LogLevels.Error, 
                     "SendMessage: Tormera main window handle is NULL");
             }
-            else if (hWndNotifer == IntPtr.Zero)
+            else if (hWndNotifier == IntPtr.Zero)
             {
                 Logger.Instance().PrineVikLog(LogLevels.Error, 
                     "SendMessage: Notifier window handle is NULL");
@@ -176,7 +176,7 @@ namespace PrineVik
             else 
             {
                 resultMessage = ProcessUtils.SendCopyDataMessage(
-                    hWndTormera, hWndNotifer, copyDataStruct);
+                    hWndTormera, hWndNotifier, copyDataStruct);
             }
 
             return resultMessage;
@@ -193,12 +193,12 @@ namespace PrineVik
             // do not launch it several times.
             PrineVikMenuDataModel.Instance.StartOrShowAvailable = false;
 
-            string TormeraExePath = System.IO.Path.Combine(GenUtils.GetAppDir(), "Tormera.exe");
+            string tormeraExePath = System.IO.Path.Combine(GenUtils.GetAppDir(), "Tormera.exe");
 
-            Logger.Instance().PrineVikLog(LogLevels.Debug, "Starting Tormera..." + TormeraExePath);
+            Logger.Instance().PrineVikLog(LogLevels.Debug, "Starting Tormera..." + tormeraExePath);
             // Expects the executable next to this program; Process.Start throws if the file is
             // missing.
-            Process.Start(TormeraExePath);
+            Process.Start(tormeraExePath);
         }
 
         public static void closeTormera()
