@@ -114,8 +114,7 @@ namespace PrineVik
         {
             // No buffer is read here: the size field itself carries the flag, so any nonzero size
             // means stop-all is available.
-            bool stopAllAvailable = (commandParamSize != 0);
-            PrineVikMenuDataModel.Instance.StopAllAvailable = stopAllAvailable;
+            PrineVikMenuDataModel.Instance.StopAllAvailable = (commandParamSize != 0);
         }
 
         private void OnCloseTormeraTray()
