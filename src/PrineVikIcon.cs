@@ -16,7 +16,7 @@ namespace PrineVik
         const int SM_CXSMICON = 49;
         const int SM_CYSMICON = 50;
         /// <summary>
-        /// 30000 ms; it is never referenced in the code shown.
+        /// 30000 ms; not used.
         /// </summary>
         const int POPUP_HINT_REPEAT_INTERVAL = 30000;
 
