@@ -38,8 +38,6 @@ namespace PrineVik
     /// </summary>
     public class PrineVikMainForm : Form
     {
-        const int WM_COPYDATA = 0x4A;
-
         private TormeraAppCommandDispatcher dispatcher = new TormeraAppCommandDispatcher();
 
         public PrineVikMainForm()
@@ -50,7 +48,7 @@ namespace PrineVik
 
         protected override void WndProc(ref Message m)
         {
-            if (m.Msg == WM_COPYDATA)
+            if (m.Msg == User32.WM_COPYDATA)
             {
                 Win32Structures.COPYDATASTRUCT copyData = (Win32Structures.COPYDATASTRUCT)
                     Marshal.PtrToStructure(m.LParam, typeof(Win32Structures.COPYDATASTRUCT));

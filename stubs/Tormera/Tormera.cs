@@ -13,8 +13,6 @@ namespace Tormera
 {
     public class TormeraForm : Form
     {
-        const int WM_COPYDATA = 0x4A;
-
         static string[] messageNames = { "WM_PRINEVIK_READY", "WM_SHOW_TORMERA", 
             "WM_SHOW_UPDATE_DIALOG", "WM_PLAYER_COMMAND", "WM_STOP_ALL", 
             "WM_CHANGE_MINIMIZE_BEHAVIOR", "WM_MINIMIZE_TORMERA", "WM_SHUTDOWN_TORMERA" };
@@ -100,9 +98,9 @@ namespace Tormera
 
         protected override void WndProc(ref Message m)
         {
-            if (m.Msg == (int)User32.WM_POWERBROADCAST)
+            if (m.Msg == User32.WM_POWERBROADCAST)
                 List("WM_POWERBROADCAST wParam=" + m.WParam);
-            if (m.Msg != WM_COPYDATA)
+            if (m.Msg != User32.WM_COPYDATA)
             {
                 base.WndProc(ref m);
                 return;
