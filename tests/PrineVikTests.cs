@@ -81,9 +81,9 @@ namespace PrineVik.Tests
                 TormeraAppNotifier.NotifyPlayerCommand(PlayerCommand.Next);
                 TormeraAppNotifier.SimulateSystemIsSuspending();
                 Assert.Equal(new[] { 
-                    Tuple.Create(0x4A, (long)User32.RegisterWindowMessage("WM_PLAYER_COMMAND"), 
-                        (int)PlayerCommand.Next),
-                    Tuple.Create(0x218, 4L, 0) }, tormera.Received);
+                    Tuple.Create((int)User32.WM_COPYDATA, 
+                        (long)User32.RegisterWindowMessage("WM_PLAYER_COMMAND"), (int)PlayerCommand.Next),
+                    Tuple.Create((int)User32.WM_POWERBROADCAST, 4L, 0) }, tormera.Received);
             }
         }
     }

@@ -26,13 +26,13 @@ namespace PrineVik.Tests
 
         protected override void WndProc(ref Message m)
         {
-            if (m.Msg == 0x4A)
+            if (m.Msg == User32.WM_COPYDATA)
             {
                 Win32Structures.COPYDATASTRUCT copyData = 
                     Marshal.PtrToStructure<Win32Structures.COPYDATASTRUCT>(m.LParam);
                 Received.Add(Tuple.Create(m.Msg, (long)copyData.dwData, copyData.cbData));
             }
-            else if (m.Msg == 0x218)
+            else if (m.Msg == User32.WM_POWERBROADCAST)
                 Received.Add(Tuple.Create(m.Msg, (long)m.WParam, 0));
             base.WndProc(ref m);
         }
