@@ -136,8 +136,11 @@ namespace PrineVik.Tests
             // Not running: Tormera.exe is started from the program's folder.
             TormeraAppNotifier.startOrShowTormera();
             Assert.False(model.StartOrShowAvailable);
-            Process.GetProcesses().First(process => CommandLine(process).Contains(
-                Path.Combine(GenUtils.GetAppDir(), "Tormera.exe"))).Kill();
+            Process tormera = null;
+            SpinWait.SpinUntil(() => (tormera = Process.GetProcesses().FirstOrDefault(process =>
+                CommandLine(process).Contains(Path.Combine(GenUtils.GetAppDir(), "Tormera.exe"))))
+                != null, 5000);
+            tormera.Kill();
 
             SendToMainWindow("WM_STARTUP_COMPLETE", null, 0);
             Assert.True(model.StartOrShowAvailable);
